@@ -59,7 +59,7 @@ namespace NemesisCore
     /// </summary>
     NEMESIS_ERR_GENERAL_DRIVER_FAILURE = 0,
     /// <summary>
-    /// 0x80 and 0x81 are 128 and 129; the remaining codes run in decimal from 101 to 150.
+    /// 0x80 and 0x81 are 128 and 129; the remaining codes run in decimal from 101 to 151.
     /// </summary>
     NEMESIS_ERR_DLL_NOT_INITIALIZED = 0x80,
     NEMESIS_ERR_ERR_INVALID_CLIENT_ID = 0x81,
@@ -112,6 +112,7 @@ namespace NemesisCore
     NEMESIS_ERR_NO_LICENSE = 147,
     NEMESIS_ERR_BAD_PTR = 148,
     NEMESIS_ERR_INVALID_SIGNATURE = 149,
-    NEMESIS_ERR_SWITCH_GTIS4_RUN_LOCATION = 150
+    NEMESIS_ERR_SWITCH_GTIS4_RUN_LOCATION = 150,
+    NEMESIS_ERR_GENERAL_INVALID_PARAM = 151
   };
 }

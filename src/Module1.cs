@@ -10,6 +10,7 @@ using System.Globalization;
 using DataLinkSelectionControl;
 using RequestCode;
 using NCalc;
+using ByteOrder = NemesisCore.ConnectionManager.ConnByteOrder;
 
 namespace NemesisCore
 {
@@ -214,6 +215,27 @@ namespace NemesisCore
 	        dataMgr_ = dm;
 	        srcAddr = Event.DONT_CARE;
 	    }
+
+        /// <summary>
+        /// True for a request of the given type whose parameter ids (count at 8, ids at 12) are
+        /// all listed.
+        /// </summary>
+        protected static unsafe Boolean _areIdsListed(EventData2* reqData, Int32 requestType, Predicate<UInt32> isListed, string fileName, uint lineNumber)
+        {
+            if (null == reqData)
+                throw new NemesisException("INVALID Request Data", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, fileName, lineNumber);
+
+            byte* data = (byte*)reqData;
+            if (requestType != *(Int32*)(data + 4))
+                return false;
+            UInt32* ids = *(UInt32**)(data + 12);
+            for (UInt32 i = 0; i < *(UInt32*)(data + 8); i++)
+            {
+                if (!isListed(ids[i]))
+                    return false;
+            }
+            return true;
+        }
     }
 
     public partial class BroadcastEvent : Event
@@ -296,6 +318,15 @@ namespace NemesisCore
             {
                 throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "BroadcastEvent.cpp", 115);
             }
+        }
+
+        /// <summary>
+        /// Matches a read by id whose parameters are all in the register.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        protected override unsafe Boolean _isDataMatched(EventData2* reqData)
+        {
+            return _areIdsListed(reqData, (Int32)CallbackData.RequestTypes.ReadById, paramValueRegister.ContainsKey, "BroadcastEvent.cpp", 60);
         }
     };
 
@@ -398,7 +429,7 @@ namespace NemesisCore
 			 _updateTaskConfig(Id, value);
 		}
 		
-		public int SimId
+		public virtual int SimId
 		{
 		  get { return simulatorId; }
 		  set { simulatorId = value; }
@@ -491,10 +522,11 @@ namespace NemesisCore
 				   else
 				   {
                        Monitor.Enter(this);
-					   // After the last run the task is left in Running; it still needs one more
-					   // pass before it becomes Idle again.
+					   // After the last run the task is left in Running, and the pass that makes it
+					   // Idle again follows at once.
 					   state = TaskState.Running;
 					   Monitor.Exit(this);
+					   ExecuteState();
 				   }
 				   break;
 				   }
@@ -607,6 +639,33 @@ namespace NemesisCore
             eventList = new Dictionary<EventData, Task>();
         }
 
+        public virtual void SaveConfiguration(System.IO.TextWriter textWriter)
+        {
+            if (null != textWriter)
+            {
+                // Written in the layout that LoadConfiguration reads.
+                Monitor.Enter(eventList);
+                textWriter.WriteLine(eventId);
+                textWriter.WriteLine(eventList.Count);
+                foreach (KeyValuePair<EventData, Task> kvp in eventList)
+                {
+                    textWriter.WriteLine(kvp.Key.eventId);
+                    textWriter.WriteLine(kvp.Key.isRunDuringStart);
+                    textWriter.WriteLine(null != kvp.Key.eventTrigger);
+                    if (null != kvp.Key.eventTrigger)
+                    {
+                        EventStreamBuilder.SaveEventToStream(kvp.Key.eventTrigger, textWriter);
+                    }
+                    TaskStreamBuilder.SaveTaskToStream(kvp.Value, textWriter);
+                }
+                Monitor.Exit(eventList);
+            }
+            else
+            {
+                throw new NemesisException("File write exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "ResponseManager.cpp", 160);
+            }
+        }
+
         public virtual void LoadConfiguration(System.IO.TextReader textReader)
         {
             if (null != textReader)
@@ -649,6 +708,32 @@ namespace NemesisCore
             }
         }
         
+        public void Start()
+        {
+            refCountMutex.WaitOne();
+            // The first manager to start creates the shared queue, wake-up event and serving
+            // thread; refCount is raised first, since the thread runs while it is not zero.
+            refCount++;
+            if (1 == refCount)
+            {
+                taskList = new LinkedList<Task>();
+                newTaskAutoResetEvt = new AutoResetEvent(false);
+                serveBufferThrd = new Thread(_serveBuffer);
+                serveBufferThrd.Start();
+            }
+            refCountMutex.ReleaseMutex();
+
+            Monitor.Enter(eventList);
+            foreach (EventData eventdata in eventList.Keys)
+            {
+                if (eventdata.isRunDuringStart && (Task.TaskState.Idle == eventList[eventdata].State))
+                {
+                    Enqueue(eventList[eventdata]);
+                }
+            }
+            Monitor.Exit(eventList);
+        }
+
         public void Stop()
         {
             Monitor.Enter(eventList);
@@ -846,11 +931,11 @@ namespace NemesisCore
             {
                 Monitor.Enter(taskList);
                 // A task marked Running is not in the queue, so it is flagged to stop on its next
-                // step instead of being removed.
+                // step instead of being removed; one taken out of the queue is Idle again.
                 if (task.State == Task.TaskState.Running)
                     task.State = Task.TaskState.StopRequested;
-                else
-                    taskList.Remove(task);
+                else if (taskList.Remove(task))
+                    task.State = Task.TaskState.Idle;
                 Monitor.Exit(taskList);
             }
             else

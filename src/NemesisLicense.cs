@@ -5,6 +5,7 @@ using Torlalor.ToolLicensing.Tll;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 
 namespace NemesisCore
 {
@@ -340,6 +341,51 @@ namespace NemesisCore
 			}
 		}
 		#endregion
+
+		/// <summary>
+		/// The file's signing certificate, checked by SignatureVerifier. A missing or unsigned file
+		/// is not certified.
+		/// </summary>
+		private bool verifyDllSignature(string dllPath)
+		{
+			if (!File.Exists(dllPath))
+			{
+				return false;
+			}
+
+			X509Certificate2 cert;
+			try
+			{
+				cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(dllPath));
+			}
+			catch (CryptographicException)
+			{
+				return false;
+			}
+			return new SignatureVerifier().validateCert(cert, dllPath);
+		}
+
+		/// <summary>
+		/// Fills the licence's fields from the feature data CheckLicense got, when that data is for
+		/// this product and version. An expired or missing grant supports nothing interactively.
+		/// </summary>
+		private void CompareAndReadDataFields(string productName, string sku)
+		{
+			if ((null != m_actData) && (m_actData.ProductName == productName) && (m_actData.Sku == sku))
+			{
+				FulfillmentId = m_actData.FulfillmentId;
+				ActivationID = m_actData.ActivationId;
+				ExpirationDate = m_actData.ExpirationDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+				DaysToExpire = (Int32)(m_actData.ExpirationDate.Date - DateTime.Today).TotalDays;
+				IsAboutToExpire = (DaysToExpire <= DAYS_EXPIRING_THRESHOLD);
+				ReadSupportedFeatures(m_actData.Features);
+				SupportedInteractive = (DaysToExpire >= 0);
+			}
+			else
+			{
+				SupportedInteractive = false;
+			}
+		}
 
 		/// <summary>
 		/// Flags are only ever set, never cleared, so features from an earlier check stay on.

@@ -40,6 +40,22 @@ namespace NemesisCore
 		public static void DisableDebugTraceLog()
 		{
 			Module1.CloseTraceLog();
+			m_bDebugInitlog = false;
+		}
+
+		/// <summary>
+		/// Writes one entry to the trace log that EnableDebugTraceLog opened; nothing while it is
+		/// closed.
+		/// </summary>
+		public unsafe static void UpdateLog(string action, string details)
+		{
+			if (m_bDebugInitlog)
+			{
+				string entry = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1}: {2}", DateTime.Now, action, details);
+				IntPtr CharFromEntry = Marshal.StringToHGlobalAnsi(entry);
+				Module1.WriteTraceLog((sbyte*)CharFromEntry.ToPointer());
+				Marshal.FreeHGlobal(CharFromEntry);
+			}
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using ModuleSupport;
 using RequestCode;
 
 namespace NemesisCore
@@ -167,6 +168,31 @@ namespace NemesisCore
 		#endregion
 
 		#region Protected Member Functions
+
+		/// <summary>
+		/// Answers with the address and its data bytes, or negatively with the error code.
+		/// </summary>
+		protected override unsafe void RunImpl()
+		{
+			NativeRequest* response = (NativeRequest*)Module1.@new(44u);
+			NativeRequest* finalOutput;
+			byte[] dataArray = m_dataArray;
+
+			if (CommandErrorCode.CMD_NO_ERROR == m_ErrorCode)
+			{
+				fixed (byte* data = dataArray)
+				{
+					finalOutput = Module1.ConstructResponse(response, m_address, data, (UInt32)dataArray.Length);
+				}
+			}
+			else
+			{
+				finalOutput = Module1.ConstructResponse(response, 0u, null, (ErrorKind)m_ErrorCode);
+			}
+
+			// Send to tester
+			ConnectionManager.Instance.SendResponseData(this.SimId, (NativeResponseData*)finalOutput);
+		}
 
 		protected override void _updateTaskConfig(UInt32 Id, string value)
 		{

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Runtime.InteropServices;
+using ModuleSupport;
+using RequestCode;
 
 namespace NemesisCore
 {
@@ -44,6 +47,39 @@ namespace NemesisCore
         {
             _parameterList = paramList;
             _errorCode = CommandErrorCode.CMD_NO_ERROR;
+        }
+
+        /// <summary>
+        ///     Answers with each parameter id and its value, or negatively with the error code.
+        /// </summary>
+        protected override unsafe void RunImpl()
+        {
+            NativeRequest* response = (NativeRequest*)Module1.@new(44u);
+            NativeRequest* finalOutput;
+
+            // The values are read under the list's lock, since UpdateConfiguration changes them.
+            Monitor.Enter(_parameterList);
+            NativeRequest.NativeParameter[] parameters = new NativeRequest.NativeParameter[_parameterList.Count];
+            IntPtr[] values = new IntPtr[_parameterList.Count];
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                parameters[i].Id = _parameterList[i].paramID;
+                values[i] = Marshal.StringToHGlobalAnsi(_parameterList[i].value);
+            }
+            Monitor.Exit(_parameterList);
+
+            fixed (NativeRequest.NativeParameter* parameterList = parameters)
+            fixed (IntPtr* valueList = values)
+            {
+                finalOutput = (CommandErrorCode.CMD_NO_ERROR == _errorCode)
+                    ? Module1.ConstructResponse(response, (uint)parameters.Length, parameterList, (sbyte**)valueList)
+                    : Module1.ConstructResponse(response, (uint)parameters.Length, parameterList, (ErrorKind)_errorCode);
+            }
+            foreach (IntPtr value in values)
+            {
+                Marshal.FreeHGlobal(value);
+            }
+            ConnectionManager.Instance.SendResponseData(SimId, (NativeResponseData*)finalOutput);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using RequestCode;
 
 namespace NemesisCore
@@ -110,6 +111,15 @@ namespace NemesisCore
 			{
 				throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "ReadByIdEvent.cpp", 117U);
 			}
+		}
+
+		/// <summary>
+		/// Matches a read by id whose parameter ids are all in the list.
+		/// </summary>
+		[return: MarshalAs(UnmanagedType.I1)]
+		protected override unsafe bool _isDataMatched(ModuleSupport.EventData2* reqData)
+		{
+			return _areIdsListed(reqData, (Int32)CallbackData.RequestTypes.ReadById, m_ParamList.ContainsKey, "ReadByIdEvent.cpp", 58U);
 		}
 		#endregion
 	}

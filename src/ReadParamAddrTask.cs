@@ -1,4 +1,6 @@
 using System.IO;
+using ModuleSupport;
+using RequestCode;
 
 namespace NemesisCore
 {
@@ -23,6 +25,18 @@ namespace NemesisCore
         {
             _address = address;
             _errorCode = errorCode;
+        }
+
+        /// <summary>
+        ///     Answers with the address, or negatively with the error code.
+        /// </summary>
+        protected override unsafe void RunImpl()
+        {
+            NativeRequest* response = (NativeRequest*)Module1.@new(44u);
+            NativeRequest* finalOutput = (CommandErrorCode.CMD_NO_ERROR == _errorCode)
+                ? Module1.ConstructResponse(response, _address, null, 0u)
+                : Module1.ConstructResponse(response, 0u, null, (ErrorKind)_errorCode);
+            ConnectionManager.Instance.SendResponseData(SimId, (NativeResponseData*)finalOutput);
         }
 
         /// <summary>

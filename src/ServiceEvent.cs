@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace NemesisCore
 {
@@ -135,6 +136,24 @@ namespace NemesisCore
       {
         throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "ServiceEvent.cpp", 167); ;
       }
+    }
+
+    /// <summary>
+    /// _isDataMatched function: a service request whose service id bytes (count at 8, bytes at
+    /// 12) equal the service id
+    /// </summary>
+    /// <param name="reqData">reqData represent the request</param>
+    [return: MarshalAs(UnmanagedType.U1)]
+    protected override unsafe bool _isDataMatched(ModuleSupport.EventData2* reqData)
+    {
+      if (null == reqData)
+      {
+        throw new NemesisException("INVALID Request Data", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "ServiceEvent.cpp", 120);
+      }
+
+      byte* data = (byte*)reqData;
+      return ((int)CallbackData.RequestTypes.Service == *(int*)(data + 4))
+        && new ReadOnlySpan<byte>(*(byte**)(data + 12), *(int*)(data + 8)).SequenceEqual(id);
     }
   }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using ModuleSupport;
+using RequestCode;
 
 namespace NemesisCore
 {
@@ -31,6 +33,21 @@ namespace NemesisCore
             _serviceIds = serviceIDArray;
             _responses = responseArray;
             _responseType = cmdRespType;
+        }
+
+        /// <summary>
+        ///     Answers with the response type, the service ids and the response bytes; a NACK
+        ///     carries the error code.
+        /// </summary>
+        protected override unsafe void RunImpl()
+        {
+            NativeRequest* response = (NativeRequest*)Module1.@new(44u);
+            ErrorKind nrc = (CommandResponseType.CMD_RESP_NACK == _responseType) ? (ErrorKind)_errorCode : 0;
+            fixed (byte* serviceIds = _serviceIds, responses = _responses)
+            {
+                response = Module1.ConstructResponse(response, (byte)_responseType, serviceIds, (uint)_serviceIds.Length, responses, (uint)_responses.Length, nrc);
+            }
+            ConnectionManager.Instance.SendResponseData(SimId, (NativeResponseData*)response);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace NemesisCore
 {
@@ -176,6 +177,27 @@ namespace NemesisCore
       {
         throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByAddrEvent.cpp", 132); ;
       }
+    }
+
+    /// <summary>
+    /// _isDataMatched function: a write by address with this address (at 20), address size (at
+    /// 28), length size (at 29) and data bytes (count at 8, bytes at 12)
+    /// </summary>
+    /// <param name="reqData">reqData represent the request</param>
+    [return: MarshalAs(UnmanagedType.U1)]
+    protected override unsafe bool _isDataMatched(ModuleSupport.EventData2* reqData)
+    {
+      if (null == reqData)
+      {
+        throw new NemesisException("INVALID Request Data", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByAddrEvent.cpp", 70);
+      }
+
+      byte* request = (byte*)reqData;
+      return ((int)CallbackData.RequestTypes.WriteByAddr == *(int*)(request + 4))
+        && (address == *(uint*)(request + 20))
+        && (addressSize == *(request + 28))
+        && (lengthSize == *(request + 29))
+        && new ReadOnlySpan<byte>(*(byte**)(request + 12), *(int*)(request + 8)).SequenceEqual(data);
     }
 
     #endregion

@@ -1,4 +1,6 @@
 using System.IO;
+using ModuleSupport;
+using RequestCode;
 
 namespace NemesisCore
 {
@@ -33,6 +35,18 @@ namespace NemesisCore
             _addressSize = addressSize;
             _lengthSize = lengthSize;
             _errorCode = errorCode;
+        }
+
+        /// <summary>
+        ///     Answers with the address and the data length, or negatively with the error code.
+        /// </summary>
+        protected override unsafe void RunImpl()
+        {
+            NativeRequest* response = (NativeRequest*)Module1.@new(44u);
+            NativeRequest* finalOutput = (CommandErrorCode.CMD_NO_ERROR == _errorCode)
+                ? Module1.ConstructResponse(response, _address, null, _dataLength)
+                : Module1.ConstructResponse(response, 0u, null, (ErrorKind)_errorCode);
+            ConnectionManager.Instance.SendResponseData(SimId, (NativeResponseData*)finalOutput);
         }
 
         /// <summary>

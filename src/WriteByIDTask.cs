@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using ModuleSupport;
+using RequestCode;
 
 namespace NemesisCore
 {
@@ -25,6 +27,28 @@ namespace NemesisCore
         {
             _parameterList = paramList;
             _errorCode = errorCode;
+        }
+
+        /// <summary>
+        ///     Answers with the parameter ids, or negatively with the error code.
+        /// </summary>
+        protected override unsafe void RunImpl()
+        {
+            NativeRequest* response = (NativeRequest*)Module1.@new(44u);
+            NativeRequest* finalOutput;
+            NativeRequest.NativeParameter[] parameters = new NativeRequest.NativeParameter[_parameterList.Count];
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                parameters[i].Id = _parameterList[i];
+            }
+
+            fixed (NativeRequest.NativeParameter* parameterList = parameters)
+            {
+                finalOutput = (CommandErrorCode.CMD_NO_ERROR == _errorCode)
+                    ? Module1.ConstructResponse(response, (uint)parameters.Length, parameterList, (byte)0)
+                    : Module1.ConstructResponse(response, (uint)parameters.Length, parameterList, (ErrorKind)_errorCode);
+            }
+            ConnectionManager.Instance.SendResponseData(SimId, (NativeResponseData*)finalOutput);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace NemesisCore
 {
@@ -72,6 +73,28 @@ namespace NemesisCore
     #endregion
 
     /// <summary>
+    /// _saveEventConfig function: a count line, then a key line and a value line per entry, as
+    /// _loadEventConfig reads them.
+    /// </summary>
+    /// <param name="textWriter">textWriter represent of a text writer</param>
+    protected override void _saveEventConfig(TextWriter textWriter)
+    {
+      if (null != textWriter)
+      {
+        textWriter.WriteLine(paramList.Count);
+        foreach (uint key in paramList.Keys)
+        {
+          textWriter.WriteLine(key);
+          textWriter.WriteLine(paramList[key]);
+        }
+      }
+      else
+      {
+        throw new NemesisException("File write exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByIdEvent.cpp", 101); ;
+      }
+    }
+
+    /// <summary>
     /// _loadEventConfig function
     /// </summary>
     /// <param name="textReader">textReader represent of a text reader</param>
@@ -100,6 +123,16 @@ namespace NemesisCore
       {
         throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByIdEvent.cpp", 126); ;
       }
+    }
+
+    /// <summary>
+    /// _isDataMatched function: a write by id whose parameter ids are all in the list
+    /// </summary>
+    /// <param name="reqData">reqData represent the request</param>
+    [return: MarshalAs(UnmanagedType.U1)]
+    protected override unsafe bool _isDataMatched(ModuleSupport.EventData2* reqData)
+    {
+      return _areIdsListed(reqData, (int)CallbackData.RequestTypes.WriteById, paramList.ContainsKey, "WriteByIdEvent.cpp", 68);
     }
   }
 }

@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using ByteOrder = NemesisCore.ConnectionManager.ConnByteOrder;
+
+namespace NemesisCore
+{
+    public partial class DataManager
+    {
+        public void AddParameter(UInt32 paramId, String name, DisplayDataType dataType, UInt32 address, String description)
+        {
+            ParameterDescriptor pfp = new ParameterDescriptor();
+            pfp.Name = name;
+            pfp.DataType = dataType;
+            pfp.Address = address;
+            pfp.Description = description;
+            Monitor.Enter(paramMap);
+            paramMap[paramId] = pfp;
+            Monitor.Exit(paramMap);
+        }
+
+        /// <summary>
+        /// Turns the text into the parameter's bytes by its type, keeps them as its value and
+        /// writes them into memory at its address. False when the text does not fit the type.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public Boolean SetParameterValue(UInt32 paramId, String value, String returnMessage)
+        {
+            ParameterDescriptor pfp = GetParameterField(paramId);
+            Byte[] bytes = null;
+            CultureInfo culture = CultureInfo.InvariantCulture;
+            switch (pfp.DataType)
+            {
+                case DisplayDataType.Boolean:
+                    Boolean flag;
+                    if (Boolean.TryParse(value, out flag))
+                        bytes = new Byte[] { (Byte)(flag ? 1 : 0) };
+                    break;
+                case DisplayDataType.String:
+                    bytes = (null != value) ? Encoding.UTF8.GetBytes(value) : null;
+                    break;
+                case DisplayDataType.Block:
+                    try { bytes = Convert.FromHexString(value.Replace(" ", "")); }
+                    catch (FormatException) { }
+                    break;
+                case DisplayDataType.Integer:
+                case DisplayDataType.Enumeration:
+                    Int32 integer;
+                    if (Int32.TryParse(value, NumberStyles.Integer, culture, out integer))
+                        bytes = _inByteOrder(BitConverter.GetBytes(integer));
+                    break;
+                case DisplayDataType.UnsignedInt:
+                    UInt32 unsignedInt;
+                    if (UInt32.TryParse(value, NumberStyles.Integer, culture, out unsignedInt))
+                        bytes = _inByteOrder(BitConverter.GetBytes(unsignedInt));
+                    break;
+                case DisplayDataType.Float:
+                    Single single;
+                    if (Single.TryParse(value, NumberStyles.Float, culture, out single))
+                        bytes = _inByteOrder(BitConverter.GetBytes(single));
+                    break;
+                case DisplayDataType.Double:
+                    Double number;
+                    if (Double.TryParse(value, NumberStyles.Float, culture, out number))
+                        bytes = _inByteOrder(BitConverter.GetBytes(number));
+                    break;
+                case DisplayDataType.DateTime:
+                    DateTime time;
+                    if (DateTime.TryParse(value, culture, DateTimeStyles.RoundtripKind, out time))
+                        bytes = _inByteOrder(BitConverter.GetBytes(time.ToBinary()));
+                    break;
+            }
+
+            if (null == bytes)
+                return false;
+            pfp.Value = bytes;
+            SetAddressValue(pfp.Address, bytes);
+            return true;
+        }
+
+        /// <summary>
+        /// The parameter's value as text; empty while no value has been set.
+        /// </summary>
+        public String GetStringParameterValue(UInt32 paramId)
+        {
+            ParameterDescriptor pfp = GetParameterField(paramId);
+            if (null == pfp.Value)
+                return String.Empty;
+
+            CultureInfo culture = CultureInfo.InvariantCulture;
+            Byte[] bytes = (pfp.DataType == DisplayDataType.String || pfp.DataType == DisplayDataType.Block || pfp.DataType == DisplayDataType.Boolean) ? pfp.Value : _inByteOrder((Byte[])pfp.Value.Clone());
+            switch (pfp.DataType)
+            {
+                case DisplayDataType.Boolean:
+                    return (0 != bytes[0]).ToString(culture);
+                case DisplayDataType.String:
+                    return Encoding.UTF8.GetString(bytes);
+                case DisplayDataType.Block:
+                    return Convert.ToHexString(bytes);
+                case DisplayDataType.UnsignedInt:
+                    return BitConverter.ToUInt32(bytes, 0).ToString(culture);
+                case DisplayDataType.Float:
+                    return BitConverter.ToSingle(bytes, 0).ToString(culture);
+                case DisplayDataType.Double:
+                    return BitConverter.ToDouble(bytes, 0).ToString(culture);
+                case DisplayDataType.DateTime:
+                    return DateTime.FromBinary(BitConverter.ToInt64(bytes, 0)).ToString("o", culture);
+                default:
+                    return BitConverter.ToInt32(bytes, 0).ToString(culture);
+            }
+        }
+
+        ParameterDescriptor GetParameterField(UInt32 paramId)
+        {
+            ParameterDescriptor pfp;
+            Monitor.Enter(paramMap);
+            Boolean found = paramMap.TryGetValue(paramId, out pfp);
+            Monitor.Exit(paramMap);
+            if (!found)
+                throw new NemesisException("Unknown parameter id", NemesisExceptionCode_t.NEMESIS_ERR_INVALID_PARAM, NemesisErrorType_t.NEMESIS_ERR_INVALID_DATA, "DataManager.cpp", 70);
+            return pfp;
+        }
+
+        /// <summary>
+        /// Numbers are kept in the simulator's byte order; this turns machine order into it and back.
+        /// </summary>
+        Byte[] _inByteOrder(Byte[] bytes)
+        {
+            if (BitConverter.IsLittleEndian == (ByteOrder.CONN_BO_MSB == byteOrder_))
+                Array.Reverse(bytes);
+            return bytes;
+        }
+    }
+}
