@@ -929,6 +929,9 @@ namespace NemesisCore
         {
             if (null != task)
             {
+                // While no manager has started there is no queue, and nothing in it to cancel.
+                if (null == taskList)
+                    return;
                 Monitor.Enter(taskList);
                 // A task marked Running is not in the queue, so it is flagged to stop on its next
                 // step instead of being removed; one taken out of the queue is Idle again.

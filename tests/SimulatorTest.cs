@@ -45,13 +45,23 @@ namespace NemesisCore.Tests
             ConnectionManager.Uninitialize();
         }
 
+        protected delegate bool RequestHandler(EventData2* request);
+
         protected bool Send(CallbackData.RequestTypes type, uint[] ids = null, byte[] bytes = null, uint address = 0, uint length = 0, byte addressSize = 4, byte lengthSize = 1, uint source = Tester, int sim = 0)
+        {
+            return Request(request => ConnectionManager.Instance.NotifyRequest(0 == sim ? simId : sim, request), type, ids, bytes, address, length, addressSize, lengthSize, source);
+        }
+
+        /// <summary>
+        /// Builds a request in the session layer's layout and hands it to the handler.
+        /// </summary>
+        protected static bool Request(RequestHandler handler, CallbackData.RequestTypes type, uint[] ids = null, byte[] bytes = null, uint address = 0, uint length = 0, byte addressSize = 4, byte lengthSize = 1, uint source = Tester)
         {
             byte[] items = bytes ?? MemoryMarshal.AsBytes<uint>(ids ?? new uint[0]).ToArray();
             fixed (byte* pointer = items)
             {
                 EventData2 request = new EventData2 { Id = source, Type = (int)type, Count = (uint)(bytes?.Length ?? ids?.Length ?? 0), Items = pointer, Address = address, Length = length, AddressSize = addressSize, LengthSize = lengthSize };
-                return ConnectionManager.Instance.NotifyRequest(0 == sim ? simId : sim, &request);
+                return handler(&request);
             }
         }
 
