@@ -12,7 +12,7 @@ class PrintingCallback : IRequestCallback
 {
     public void NotifyRequest(CallbackData data)
     {
-        Console.WriteLine($"request: {data.Type} ids [{string.Join(", ", data.IdList)}] data [{data.Data}]");
+        Console.WriteLine($"request: {data.Type} ids [{string.Join(", ", data.IdList.ConvertAll(id => $"0x{id:X}"))}] data [{data.Data}]");
     }
 
     public void NotifySwitch()
@@ -52,7 +52,7 @@ static unsafe class Program
         foreach (SessionResponse response in SessionMgr.Received(simId))
         {
             Console.WriteLine($"response: {response.Kind} {(response.Positive ? "positive" : "negative " + response.Code)}"
-                + $" ids [{string.Join(", ", response.Ids)}] values [{string.Join(", ", response.Values)}]"
+                + $" ids [{string.Join(", ", response.Ids.ConvertAll(id => $"0x{id:X}"))}] values [{string.Join(", ", response.Values)}]"
                 + $" address 0x{response.Address:X} bytes [{BitConverter.ToString(response.Bytes)}]");
         }
 

@@ -35,9 +35,7 @@ namespace NemesisCore
             switch (pfp.DataType)
             {
                 case DisplayDataType.Boolean:
-                    Boolean flag;
-                    if (Boolean.TryParse(value, out flag))
-                        bytes = new Byte[] { (Byte)(flag ? 1 : 0) };
+                    bytes = Boolean.TryParse(value, out Boolean flag) ? new Byte[] { (Byte)(flag ? 1 : 0) } : null;
                     break;
                 case DisplayDataType.String:
                     bytes = (null != value) ? Encoding.UTF8.GetBytes(value) : null;
@@ -48,29 +46,19 @@ namespace NemesisCore
                     break;
                 case DisplayDataType.Integer:
                 case DisplayDataType.Enumeration:
-                    Int32 integer;
-                    if (Int32.TryParse(value, NumberStyles.Integer, culture, out integer))
-                        bytes = _inByteOrder(BitConverter.GetBytes(integer));
+                    bytes = Int32.TryParse(value, NumberStyles.Integer, culture, out Int32 integer) ? _inByteOrder(BitConverter.GetBytes(integer)) : null;
                     break;
                 case DisplayDataType.UnsignedInt:
-                    UInt32 unsignedInt;
-                    if (UInt32.TryParse(value, NumberStyles.Integer, culture, out unsignedInt))
-                        bytes = _inByteOrder(BitConverter.GetBytes(unsignedInt));
+                    bytes = UInt32.TryParse(value, NumberStyles.Integer, culture, out UInt32 unsignedInt) ? _inByteOrder(BitConverter.GetBytes(unsignedInt)) : null;
                     break;
                 case DisplayDataType.Float:
-                    Single single;
-                    if (Single.TryParse(value, NumberStyles.Float, culture, out single))
-                        bytes = _inByteOrder(BitConverter.GetBytes(single));
+                    bytes = Single.TryParse(value, NumberStyles.Float, culture, out Single single) ? _inByteOrder(BitConverter.GetBytes(single)) : null;
                     break;
                 case DisplayDataType.Double:
-                    Double number;
-                    if (Double.TryParse(value, NumberStyles.Float, culture, out number))
-                        bytes = _inByteOrder(BitConverter.GetBytes(number));
+                    bytes = Double.TryParse(value, NumberStyles.Float, culture, out Double number) ? _inByteOrder(BitConverter.GetBytes(number)) : null;
                     break;
                 case DisplayDataType.DateTime:
-                    DateTime time;
-                    if (DateTime.TryParse(value, culture, DateTimeStyles.RoundtripKind, out time))
-                        bytes = _inByteOrder(BitConverter.GetBytes(time.ToBinary()));
+                    bytes = DateTime.TryParse(value, culture, DateTimeStyles.RoundtripKind, out DateTime time) ? _inByteOrder(BitConverter.GetBytes(time.ToBinary())) : null;
                     break;
             }
 
