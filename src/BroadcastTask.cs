@@ -74,11 +74,12 @@ namespace NemesisCore
 			foreach (ParameterDataT p in m_parameterList)
 			{
 				Int32 parameterId = (Int32)p.parameterID;
-				dataManager.GetStringParameterValue((UInt32)parameterId);
 
 				try
 				{
-					validEntries[2 * i + 1] = 0;
+					// A parameter the data manager doesn't know throws, and is answered as invalid.
+					dataManager.GetStringParameterValue((UInt32)parameterId);
+					validEntries[2 * i + 1] = 1;
 				}
 				catch (NemesisException ne)
 				{
@@ -148,21 +149,24 @@ namespace NemesisCore
 
 				// Allocate for only Invalid Parameter Count
 				UInt32 invalidBufferSize = (UInt32)invalidParameterCount <= 0x1FFFFFFFu ? (UInt32)invalidParameterCount * 8u : UInt32.MaxValue;
-				// The invalid list is sized for invalidParameterCount entries, but it is written
-				// at the same index as the full parameter list.
+				// The invalid list is sized for invalidParameterCount entries and filled in turn;
+				// the valid list, not passed on here, is freed once it has been read.
 				invalidParameterList = (NativeRequest.NativeParameter*)Module1.AllocateArray(invalidBufferSize);
 				Int32* invalidEntries = (Int32*)invalidParameterList;
 
 				Int32 index = 0;
+				Int32 invalidIndex = 0;
 				foreach (ParameterDataT parameter in m_parameterList)
 				{
 					if (0 == validEntries[2 * index + 1])
 					{
-						invalidEntries[2 * index] = (Int32)parameter.parameterID;
-						invalidEntries[2 * index + 1] = 0;
+						invalidEntries[2 * invalidIndex] = (Int32)parameter.parameterID;
+						invalidEntries[2 * invalidIndex + 1] = 0;
+						invalidIndex++;
 					}
 					index++;
 				}
+				Module1.delete((void*)validParameterList, validBufferSize);
 
 				ErrorKind nrc;
 				// This relies on enum order: codes from INVALID_PARAM through

@@ -63,6 +63,16 @@ namespace NemesisCore.Tests
             answer = Answer(new ServiceEvent(data, new byte[] { 0x27 }, ""), nack, Types.Service, bytes: new byte[] { 0x27 });
             Assert.False(answer.Positive);
             Assert.Equal((ErrorKind)Task.CommandErrorCode.CMD_ERR_PENDING_RESPONSE, answer.Code);
+
+            // A broadcast over a parameter the data manager doesn't know answers for that one alone.
+            data.AddParameter(0x20, "Speed", DataManager.DisplayDataType.Integer, 0x200, "");
+            var parameters = new List<BroadcastTask.ParameterDataT> { new BroadcastTask.ParameterDataT { parameterID = 0x20 }, new BroadcastTask.ParameterDataT { parameterID = 0x21 } };
+            responses.AddEventTask(new ReadParamAddrEvent(data, 0x21), new BroadcastTask(parameters, 0, 20, simId));
+            Send(Types.ReadAddrById, address: 0x21);
+            answer = WaitForAnswers(3)[2];
+            Assert.False(answer.Positive);
+            Assert.Equal(ErrorKind.UDS_NRC_REQUEST_OUT_OF_RANGE, answer.Code);
+            Assert.Equal(new uint[] { 0x21 }, answer.Ids);
         }
 
         [Fact]
