@@ -40,9 +40,10 @@ namespace NemesisCore
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe Boolean NotifyRequest(int simId, EventData2* reqData)
         {
+            ConnectionSlot slot;
             Monitor.Enter(simulatorInfoMap);
-            ConnectionSlot slot = simulatorInfoMap[simId];
-            Monitor.Exit(simulatorInfoMap);
+            try { slot = simulatorInfoMap[simId]; }
+            finally { Monitor.Exit(simulatorInfoMap); }
 
             NativeLayout.CallbackEntry callbackEntry = (NativeLayout.CallbackEntry)GCHandle.FromIntPtr(*(IntPtr*)slot.instanceHandle).Target;
             if (null != callbackEntry.Callback && null != reqData)
@@ -68,9 +69,10 @@ namespace NemesisCore
         /// </summary>
         public unsafe void SendResponseData(int simId, NativeResponseData* response)
         {
+            SessionMgr* session;
             Monitor.Enter(simulatorInfoMap);
-            SessionMgr* session = simulatorInfoMap[simId].connectionHandle;
-            Monitor.Exit(simulatorInfoMap);
+            try { session = simulatorInfoMap[simId].connectionHandle; }
+            finally { Monitor.Exit(simulatorInfoMap); }
 
             if (null == session)
                 throw new NemesisException("Simulation not started", NemesisExceptionCode_t.NEMESIS_ERR_SIMULATION_NOT_STARTED, NemesisErrorType_t.NEMESIS_ERR_SIMULATION, "ConnectionManager.cpp", 318);

@@ -670,37 +670,43 @@ namespace NemesisCore
         {
             if (null != textReader)
             {
-                // If parsing throws, the monitor on eventList is not released.
+                // The monitor on eventList is released even when parsing throws.
                 Monitor.Enter(eventList);
-                eventList.Clear();
-                // Layout is: next event id, event count, then per event its id, the run-at-start
-                // flag, a has-trigger flag, the optional trigger and the task.
-                eventId = Int32.Parse(textReader.ReadLine());
-                int count = Int32.Parse(textReader.ReadLine());
-                while (count-- > 0)
+                try
                 {
-                    EventData ed = new EventData();
-                    ed.eventId = Int32.Parse(textReader.ReadLine());
-                    // Flags compare lower-cased text against "true"; any other text counts as
-                    // false.
-                    ed.isRunDuringStart = ((textReader.ReadLine().ToLower() == "true") ? true : false);
+                    eventList.Clear();
+                    // Layout is: next event id, event count, then per event its id, the run-at-start
+                    // flag, a has-trigger flag, the optional trigger and the task.
+                    eventId = Int32.Parse(textReader.ReadLine());
+                    int count = Int32.Parse(textReader.ReadLine());
+                    while (count-- > 0)
+                    {
+                        EventData ed = new EventData();
+                        ed.eventId = Int32.Parse(textReader.ReadLine());
+                        // Flags compare lower-cased text against "true"; any other text counts as
+                        // false.
+                        ed.isRunDuringStart = ((textReader.ReadLine().ToLower() == "true") ? true : false);
 
-                    if (textReader.ReadLine().ToLower() == "true")
-                    {
-                        ed.eventTrigger = EventStreamBuilder.LoadEventFromStream(textReader);
-                        // A loaded trigger is bound to this simulator's data manager, which must
-                        // already be registered with the connection manager.
-                        ed.eventTrigger.DataMgr = ConnectionManager.Instance.GetDataManager(simulatorId);
+                        if (textReader.ReadLine().ToLower() == "true")
+                        {
+                            ed.eventTrigger = EventStreamBuilder.LoadEventFromStream(textReader);
+                            // A loaded trigger is bound to this simulator's data manager, which must
+                            // already be registered with the connection manager.
+                            ed.eventTrigger.DataMgr = ConnectionManager.Instance.GetDataManager(simulatorId);
+                        }
+                        else
+                        {
+                            ed.eventTrigger = null;
+                        }
+                        Task task = TaskStreamBuilder.LoadTaskFromStream(textReader);
+                        task.SimId = simulatorId;
+                        eventList.Add(ed, task);
                     }
-                    else
-                    {
-                        ed.eventTrigger = null;
-                    }
-                    Task task = TaskStreamBuilder.LoadTaskFromStream(textReader);
-                    task.SimId = simulatorId;
-                    eventList.Add(ed, task);
                 }
-                Monitor.Exit(eventList);
+                finally
+                {
+                    Monitor.Exit(eventList);
+                }
             }
             else
             {
@@ -912,10 +918,9 @@ namespace NemesisCore
 				 else
 						taskList.AddLast(task);
 
-                 // The serving thread is only woken when the queue goes from empty to one entry; a
-                 // new earliest task added to a non-empty queue waits until the current timed wait
-                 // ends.
-                 if (1 == taskList.Count)
+                 // The serving thread is woken whenever the new task is the earliest, so it waits
+                 // for that task's due time rather than the one it was waiting for.
+                 if (taskList.First.Value == task)
                      newTaskAutoResetEvt.Set();
                  Monitor.Exit(taskList);
             }
@@ -1081,20 +1086,22 @@ namespace NemesisCore
 
         public DataManager GetDataManager(int simId)
         {
+            DataManager dataMgr;
             Monitor.Enter(simulatorInfoMap);
-            // An unknown simulator id throws KeyNotFoundException, and the monitor on the map is
-            // then not released.
-            DataManager dataMgr = simulatorInfoMap[simId].dataManager;
-            Monitor.Exit(simulatorInfoMap);
+            // An unknown simulator id throws KeyNotFoundException; the monitor on the map is
+            // released all the same.
+            try { dataMgr = simulatorInfoMap[simId].dataManager; }
+            finally { Monitor.Exit(simulatorInfoMap); }
 
             return dataMgr;
         }
 
         public ResponseManager GetResponseManager(int simId)
         {
+            ResponseManager responsMgr;
             Monitor.Enter(simulatorInfoMap);
-            ResponseManager responsMgr = simulatorInfoMap[simId].responseManager;
-            Monitor.Exit(simulatorInfoMap);
+            try { responsMgr = simulatorInfoMap[simId].responseManager; }
+            finally { Monitor.Exit(simulatorInfoMap); }
 
             return responsMgr;
         }
@@ -1119,9 +1126,10 @@ namespace NemesisCore
 
         public ConnInstructionProtocol GetDeviceProtocol(int simId)
         {
+            ConnInstructionProtocol deviceProtocol;
             Monitor.Enter(simulatorInfoMap);
-            ConnInstructionProtocol deviceProtocol = simulatorInfoMap[simId].protocol;
-            Monitor.Exit(simulatorInfoMap);
+            try { deviceProtocol = simulatorInfoMap[simId].protocol; }
+            finally { Monitor.Exit(simulatorInfoMap); }
 
             return deviceProtocol;
         }

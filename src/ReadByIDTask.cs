@@ -87,7 +87,7 @@ namespace NemesisCore
         /// </summary>
         /// <value>The display name.</value>
         public override string DisplayName =>
-            $"ReadByIDTask[{(int)_errorCode}]: {GetReadByIDList().Substring(0, GetReadByIDList().LastIndexOf(",", StringComparison.Ordinal))}";
+            $"ReadByIDTask[{(int)_errorCode}]: {GetReadByIDList().Substring(0, Math.Max(0, GetReadByIDList().LastIndexOf(",", StringComparison.Ordinal)))}";
 
         /// <summary>
         ///     Gets or sets the parameter list.

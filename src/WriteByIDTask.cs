@@ -56,7 +56,7 @@ namespace NemesisCore
         /// </summary>
         /// <value>The display name.</value>
         public override string DisplayName =>
-            $"WriteByIDTask[{(int)_errorCode}]: {GetWriteByIDList().Substring(0, GetWriteByIDList().LastIndexOf(",", StringComparison.Ordinal))}";
+            $"WriteByIDTask[{(int)_errorCode}]: {GetWriteByIDList().Substring(0, Math.Max(0, GetWriteByIDList().LastIndexOf(",", StringComparison.Ordinal)))}";
 
         /// <summary>
         ///     Gets or sets the parameter list.

@@ -48,6 +48,14 @@ namespace NemesisCore.Tests
             Assert.True(Request(request => triggers[5].isMatched(request), Types.WriteById, new uint[] { 0x60 }));
             Assert.True(Request(request => triggers[6].isMatched(request), Types.ReadById, new uint[] { 0x20 }));
             Assert.Same(ConnectionManager.Instance.GetDataManager(loadedSim), triggers[0].DataMgr);
+
+            // A task loaded with no parameters still has a name.
+            Assert.Equal("ReadByIDTask[0]: ", TaskStreamBuilder.LoadTaskFromStream(new StringReader("ReadByIDTask\n0\n0\n0\n0\n")).DisplayName);
+            Assert.Equal("WriteByIDTask[0]: ", TaskStreamBuilder.LoadTaskFromStream(new StringReader("WriteByIDTask\n0\n0\n0\n0\n")).DisplayName);
+
+            // A configuration cut short fails to load, and leaves the simulator usable from any thread.
+            Assert.ThrowsAny<System.Exception>(() => loaded.LoadConfiguration(new StringReader("0\n1\n")));
+            Assert.True(System.Threading.Tasks.Task.Run(() => loaded.StopTask(-1)).Wait(1000));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using ModuleSupport;
@@ -33,6 +34,8 @@ namespace NemesisCore.Tests
             manager.GetResponseManager(other).Start();
             Thread serving = ServingThread();
             Assert.True(serving.IsAlive);
+            Assert.Throws<KeyNotFoundException>(() => manager.GetDataManager(other + 1));
+            Assert.True(System.Threading.Tasks.Task.Run(() => manager.GetDataManager(other)).Wait(1000));
             manager.StopSimulator(other);
             Assert.Null(manager.GetDataManager(other));
 
@@ -61,7 +64,14 @@ namespace NemesisCore.Tests
             Assert.True(Send(CallbackData.RequestTypes.ReadAddrById, address: 7));
             Assert.Equal(2, WaitForAnswers(2, task).Count);
 
-            Assert.Equal(2, callback.Requests.Count);
+            // A request for a task due now is answered while a later one waits in the queue.
+            var later = AddReadParamAddr(8);
+            later.Delay = 60000;
+            Send(CallbackData.RequestTypes.ReadAddrById, address: 8);
+            Send(CallbackData.RequestTypes.ReadAddrById, address: 7);
+            Assert.Equal(3, WaitForAnswers(3, task).Count);
+
+            Assert.Equal(4, callback.Requests.Count);
             Assert.Equal(CallbackData.RequestTypes.ReadAddrById, callback.Requests[0].Type);
             Assert.Equal(new uint[] { 7 }, callback.Requests[0].IdList);
         }
