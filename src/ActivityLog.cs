@@ -27,9 +27,9 @@ namespace NemesisCore
 				// Just exit if we are not active
 				if (_activityLog == null)
 					return;
-				// Substring match on the upper-cased action, so any action containing "OFF"
-				// anywhere (for example "TAKEOFF") is never logged, whatever its severity.
-				if (action.ToUpper().Contains("OFF"))
+				// Only an action that is the level OFF itself is never logged; one that merely
+				// contains the letters (for example "TAKEOFF") keeps its severity.
+				if (action.ToUpper() == "OFF")
 					return;
 
 				// Setup activity log levels

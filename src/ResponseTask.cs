@@ -116,7 +116,12 @@ namespace NemesisCore
         public List<Task> TaskList
         {
             get => _tasks;
-            set => _tasks = value;
+            set
+            {
+                // A new list is played from its first sub-task.
+                _tasks = value;
+                _currentIndex = 0u;
+            }
         }
 
         /// <summary>
@@ -165,6 +170,7 @@ namespace NemesisCore
                 // true. Any other text becomes false.
                 _autoRun = textReader.ReadLine().ToLower() == "true";
                 _tasks = new List<Task>();
+                _currentIndex = 0u;
                 for (int i = 0; i < count; i++)
                 {
                     _tasks.Add(TaskStreamBuilder.LoadTaskFromStream(textReader));
