@@ -89,7 +89,7 @@ namespace NemesisCore
             byteOrder_ = byteOrder;
             pclConn_ = pclConn;
             paramMap = new Dictionary<UInt32, ParameterDescriptor>();
-            M1939Mgr = new MemoryManager();
+            memoryMgr = new MemoryManager();
         }
         public enum DisplayDataType 
 	    { Boolean, String, Integer, UnsignedInt, Float, Double, Enumeration, DateTime, Block };
@@ -104,7 +104,7 @@ namespace NemesisCore
         };
         Dictionary<UInt32, ParameterDescriptor> paramMap;
         
-        MemoryManager M1939Mgr;
+        MemoryManager memoryMgr;
 
         ByteOrder byteOrder_;
         unsafe SessionMgr* pclConn_;
@@ -136,12 +136,12 @@ namespace NemesisCore
 
         public void SetAddressValue(UInt32 address, Byte[] value)
         {
-            M1939Mgr.WriteBytes(address, value);
+            memoryMgr.WriteBytes(address, value);
         }
 
         public byte[] GetValueAtAddress(uint address, int length)
         {
-            return M1939Mgr.ReadBytes(address, length);
+            return memoryMgr.ReadBytes(address, length);
         }
     };
 
@@ -1023,7 +1023,7 @@ namespace NemesisCore
 			CONN_INST_UDS
 		};
 		
-        static ConnectionManager simulators;
+        static ConnectionManager instance;
 
         class ConnectionSlot
         {
@@ -1041,33 +1041,33 @@ namespace NemesisCore
         /// </summary>
         public static void Initialize()
         {
-            if (null == simulators)
+            if (null == instance)
             {
                 Module1.SessionMgrInitialize(LogType.FILE_LOG);
                 Module1.ClipMgrInit();
-                simulators = new ConnectionManager();
+                instance = new ConnectionManager();
             }
         }
 
         public static void Uninitialize()
         {
-            if (null != simulators)
+            if (null != instance)
             {
                 // Ids are copied first because stopping and deleting simulators changes the map
                 // while it would be enumerated.
                 List<int> simIdList = new List<int>();
-                foreach(KeyValuePair<int, ConnectionSlot> kvp in simulators.simulatorInfoMap)
+                foreach(KeyValuePair<int, ConnectionSlot> kvp in instance.simulatorInfoMap)
                 {
                     simIdList.Add(kvp.Key);
                 }
 
                 foreach (int id in simIdList)
                 {
-                    simulators.StopSimulator(id);
-                    simulators.DeleteSimInfo(id);
+                    instance.StopSimulator(id);
+                    instance.DeleteSimInfo(id);
                 }
-                simulators.simulatorInfoMap.Clear();
-                simulators = null;
+                instance.simulatorInfoMap.Clear();
+                instance = null;
                 // The native session layer is shut down only after every simulator has been
                 // stopped and removed.
                 Module1.SessionMgrDeInitialize();
@@ -1079,7 +1079,7 @@ namespace NemesisCore
         {
             get
             {
-                return simulators;
+                return instance;
             }
         }
 

@@ -101,22 +101,22 @@ namespace NemesisCore
 				string tempArray = string.Empty;
 				if ((Int32)m_ErrorCode == 0)
 				{
-					Int32 indexOffset = m_dataArray.Length;
-					textWriter.WriteLine(indexOffset);
+					Int32 dataLength = m_dataArray.Length;
+					textWriter.WriteLine(dataLength);
 					// ReSharper disable once InconsistentNaming
 					Int32 i = 0;
-					if (0 < indexOffset)
+					if (0 < dataLength)
 					{
-						Int32 indexOffsetMinus = indexOffset - 1;
+						Int32 lastIndex = dataLength - 1;
 						do
 						{
 							// There is no comma after the last byte, so the bytes 1, 2, 3 are
 							// written as "1,2,3".
-							string commaSep = i != indexOffsetMinus ? "," : string.Empty;
+							string commaSep = i != lastIndex ? "," : string.Empty;
 							tempArray += string.Concat(m_dataArray[i], commaSep);
 							i++;
 						}
-						while (i < indexOffset);
+						while (i < dataLength);
 					}
 					textWriter.WriteLine(tempArray);
 				}
@@ -132,12 +132,12 @@ namespace NemesisCore
 			if (null != textReader)
 			{
 				m_address = UInt32.Parse(textReader.ReadLine());
-				Int32 indexOffset;
+				Int32 dataLength;
 				Int32 indexErrorCode = Int32.Parse(textReader.ReadLine());
 				m_ErrorCode = (CommandErrorCode)indexErrorCode;
 				if (indexErrorCode == 0)
 				{
-					indexOffset = Int32.Parse(textReader.ReadLine());
+					dataLength = Int32.Parse(textReader.ReadLine());
 					string[] strArr = textReader.ReadLine().Split(new string[]
 					{
 						","
@@ -145,10 +145,10 @@ namespace NemesisCore
 					// The array length comes from the saved count line, not from the number of
 					// split items. If there are fewer items than the count, indexing strArr
 					// throws.
-					m_dataArray = new byte[indexOffset];
+					m_dataArray = new byte[dataLength];
 					// ReSharper disable once InconsistentNaming
 					Int32 i = 0;
-					if (0 < indexOffset)
+					if (0 < dataLength)
 					{
 						do
 						{
@@ -156,7 +156,7 @@ namespace NemesisCore
 							// 0.
 							m_dataArray[i] = (byte)UInt32.Parse(strArr[i]);
 							i++;
-						} while (i < indexOffset);
+						} while (i < dataLength);
 					}
 				}
 			}

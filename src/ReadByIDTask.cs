@@ -143,13 +143,13 @@ namespace NemesisCore
                 // This must read the fields in the same order _saveTaskConfig writes them. A
                 // missing or non-numeric line makes Parse throw partway through loading.
                 _errorCode = (CommandErrorCode)int.Parse(textReader.ReadLine());
-                int num = int.Parse(textReader.ReadLine());
+                int count = int.Parse(textReader.ReadLine());
                 // The list is always replaced, so a count of zero or less leaves an empty list
                 // rather than the old entries.
                 _parameterList = new List<ParameterData_t>();
-                if (0 < num)
+                if (0 < count)
                 {
-                    var i = num;
+                    var i = count;
                     do
                     {
                         ParameterData_t item = new ParameterData_t();
@@ -207,9 +207,9 @@ namespace NemesisCore
         private string GetReadByIDList()
         {
             string text = "";
-            foreach (var parameterData_t in _parameterList)
+            foreach (var parameter in _parameterList)
             {
-                text += $"0x{parameterData_t.paramID:X8}[{parameterData_t.value}], ";
+                text += $"0x{parameter.paramID:X8}[{parameter.value}], ";
             }
             return text;
         }

@@ -92,10 +92,10 @@ namespace NemesisCore
 			if (null != textReader)
 			{
 				m_ParamList = new Dictionary<UInt32, Object>();
-				Int32 valueOfParamList = Int32.Parse(textReader.ReadLine());
+				Int32 paramCount = Int32.Parse(textReader.ReadLine());
 				// ReSharper disable once InconsistentNaming	
 				Int32 i = 0;
-				if (0 < valueOfParamList)
+				if (0 < paramCount)
 				{
 					do
 					{
@@ -104,7 +104,7 @@ namespace NemesisCore
 						// says.
 						this.m_ParamList[UInt32.Parse(textReader.ReadLine())] = null;
 						i++;
-					} while (i < valueOfParamList);
+					} while (i < paramCount);
 				}
 			}
 			else

@@ -39,25 +39,25 @@ namespace NemesisCore
         {
             bool flag = true;
             // The index must be within the list, so an empty list makes this throw.
-            Task index = _tasks[(int)_currentIndex];
+            Task subTask = _tasks[(int)_currentIndex];
             var responseManager = ConnectionManager.Instance.GetResponseManager(SimId);
             // A repeating sub-task with a delay under 10 gets 10 added to its delay, e.g. 3
             // becomes 13. The change persists on the sub-task, so it shows in later saves.
-            if (index.RepeatCount > 0 && index.Delay < 10U)
+            if (subTask.RepeatCount > 0 && subTask.Delay < 10U)
             {
-                index.Delay += 10U;
+                subTask.Delay += 10U;
             }
 
             // With auto run, this task is queued again after the sub-task, so the chain keeps
             // cycling without a new trigger.
             if (_autoRun == flag)
             {
-                ResponseManager.Enqueue(index);
+                ResponseManager.Enqueue(subTask);
                 ResponseManager.Enqueue(this);
             }
             else
             {
-                ResponseManager.Enqueue(index);
+                ResponseManager.Enqueue(subTask);
             }
 
             // The index wraps round-robin: with 3 sub-tasks it goes 0, 1, 2 and back to 0.

@@ -29,39 +29,39 @@ namespace NemesisCore
         {
             Task task;
 
-            string a = textReader.ReadLine();
+            string taskName = textReader.ReadLine();
 
             // Placeholder instances are built here and then overwritten by LoadConfiguration. The
             // name must match the class name written by SaveTaskToStream.
-            if (a == typeof(ReadByAddrTask).Name)
+            if (taskName == typeof(ReadByAddrTask).Name)
             {
                 task = new ReadByAddrTask(0u, null, 0, 0u, 0);
             }
-            else if (a == typeof(ReadByIDTask).Name || a == "ReadByNameTask")
+            else if (taskName == typeof(ReadByIDTask).Name || taskName == "ReadByNameTask")
             {
                 task = new ReadByIDTask(null, 0, 0u, 0);
             }
-            else if (a == typeof(BroadcastTask).Name)
+            else if (taskName == typeof(BroadcastTask).Name)
             {
                 task = new BroadcastTask(null, 0, 0u, 0);
             }
-            else if (a == typeof(ReadParamAddrTask).Name)
+            else if (taskName == typeof(ReadParamAddrTask).Name)
             {
                 task = new ReadParamAddrTask(0u, Task.CommandErrorCode.CMD_NO_ERROR, 0, 0u, 0);
             }
-            else if (a == typeof(ServiceTask).Name)
+            else if (taskName == typeof(ServiceTask).Name)
             {
                 task = new ServiceTask(null, null, Task.CommandResponseType.CMD_RESP_ACK, 0, 0u, 0);
             }
-            else if (a == typeof(StartStopTask).Name)
+            else if (taskName == typeof(StartStopTask).Name)
             {
                 task = new StartStopTask(0, StartStopEnum_t.START, 0, 0u, 0);
             }
-            else if (a == typeof(WriteByAddrTask).Name)
+            else if (taskName == typeof(WriteByAddrTask).Name)
             {
                 task = new WriteByAddrTask(0u, 0u, 0, 0, Task.CommandErrorCode.CMD_NO_ERROR, 0, 0u, 0);
             }
-            else if (a == typeof(WriteByIDTask).Name || a == "WriteByNameTask")
+            else if (taskName == typeof(WriteByIDTask).Name || taskName == "WriteByNameTask")
             {
                 task = new WriteByIDTask(null, Task.CommandErrorCode.CMD_NO_ERROR, 0, 0u, 0);
             }

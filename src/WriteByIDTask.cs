@@ -109,13 +109,13 @@ namespace NemesisCore
             if (null != textReader)
             {
                 _errorCode = (CommandErrorCode)int.Parse(textReader.ReadLine());
-                int num = int.Parse(textReader.ReadLine());
+                int count = int.Parse(textReader.ReadLine());
                 // The list is always replaced. A count of zero or less yields an empty list, and a
                 // count larger than the lines present makes Parse throw on a null line.
                 _parameterList = new List<uint>();
-                if (0 < num)
+                if (0 < count)
                 {
-                    var i = num;
+                    var i = count;
                     do
                     {
                         _parameterList.Add(uint.Parse(textReader.ReadLine()));
