@@ -120,7 +120,7 @@ namespace NemesisCore
 						// ownership passes on with finalOutput.
 						if (!constructed)
 						{
-							Module1.delete((void*)response, 44u);
+							Module1.delete(response, 44u);
 						}
 					}
 				}
@@ -138,7 +138,7 @@ namespace NemesisCore
 					{
 						if (!constructed)
 						{
-							Module1.delete((void*)response, 44u);
+							Module1.delete(response, 44u);
 						}
 					}
 				}
@@ -166,7 +166,7 @@ namespace NemesisCore
 					}
 					index++;
 				}
-				Module1.delete((void*)validParameterList, validBufferSize);
+				Module1.delete(validParameterList, validBufferSize);
 
 				ErrorKind nrc;
 				// This relies on enum order: codes from INVALID_PARAM through
@@ -192,7 +192,7 @@ namespace NemesisCore
 				{
 					if (!constructed)
 					{
-						Module1.delete((void*)response, 44u);
+						Module1.delete(response, 44u);
 					}
 				}
 			}
@@ -262,7 +262,7 @@ namespace NemesisCore
 		{
 			if (null != textWriter)
 			{
-				Int32 parameterCount = (Int32)m_parameterList.Count;
+				Int32 parameterCount = m_parameterList.Count;
 				textWriter.WriteLine((Int32)m_ErrorCode);
 				textWriter.WriteLine(parameterCount);
 				foreach (var parameter in m_parameterList)

@@ -685,7 +685,7 @@ namespace NemesisCore
                         ed.eventId = Int32.Parse(textReader.ReadLine());
                         // Flags compare lower-cased text against "true"; any other text counts as
                         // false.
-                        ed.isRunDuringStart = ((textReader.ReadLine().ToLower() == "true") ? true : false);
+                        ed.isRunDuringStart = textReader.ReadLine().ToLower() == "true";
 
                         if (textReader.ReadLine().ToLower() == "true")
                         {
@@ -962,7 +962,6 @@ namespace NemesisCore
 
         static void _serveBuffer()
         {
-            NemesisException exc = null;
             // The loop ends once the last manager has dropped refCount to zero and woken this
             // thread.
             while (0 != refCount)
@@ -997,9 +996,8 @@ namespace NemesisCore
                         }
                         catch (NemesisException e)
                         {
-                            exc = e;
-                            Trace.WriteLine("ResponseManager::_serveBuffer() qData->cbFunc->NotifyRequest throws exception :" + exc.Message);
-                            NemesisCore.NemesisPCLTraceMessage.UpdateLog("Nemesis Exception", "ResponseManager::_serveBuffer() qData->cbFunc->NotifyRequest throws exception :" + exc.Message);
+                            Trace.WriteLine("ResponseManager::_serveBuffer() qData->cbFunc->NotifyRequest throws exception :" + e.Message);
+                            NemesisCore.NemesisPCLTraceMessage.UpdateLog("Nemesis Exception", "ResponseManager::_serveBuffer() qData->cbFunc->NotifyRequest throws exception :" + e.Message);
                         }
                     }
                 }
@@ -1108,11 +1106,10 @@ namespace NemesisCore
 
         public unsafe void StopSimulator(int simId)
         {
-            bool found = true;
             Monitor.Enter(simulatorInfoMap);
             // Stopping only happens for a known simulator with a live connection; otherwise the
             // call does nothing.
-            if (simulatorInfoMap.ContainsKey(simId) == found && null != simulatorInfoMap[simId].connectionHandle)
+            if (simulatorInfoMap.ContainsKey(simId) && null != simulatorInfoMap[simId].connectionHandle)
             {
                 // Tasks are cancelled before the session is stopped, and the handle and data
                 // manager are cleared so a second stop is a no-op.

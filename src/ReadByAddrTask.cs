@@ -133,9 +133,8 @@ namespace NemesisCore
 			{
 				m_address = UInt32.Parse(textReader.ReadLine());
 				Int32 dataLength;
-				Int32 indexErrorCode = Int32.Parse(textReader.ReadLine());
-				m_ErrorCode = (CommandErrorCode)indexErrorCode;
-				if (indexErrorCode == 0)
+				m_ErrorCode = (CommandErrorCode)Int32.Parse(textReader.ReadLine());
+				if (CommandErrorCode.CMD_NO_ERROR == m_ErrorCode)
 				{
 					dataLength = Int32.Parse(textReader.ReadLine());
 					string[] strArr = textReader.ReadLine().Split(new string[]
@@ -222,10 +221,9 @@ namespace NemesisCore
 							} while (i < value.Length);
 						}
 
-						IntPtr valuePtrtoStr = new IntPtr((void*)valueNative);
 						// Frees the buffer from StringToHGlobalAnsi. Skipping this call leaks
 						// unmanaged memory on every update.
-						Marshal.FreeHGlobal(valuePtrtoStr);
+						Marshal.FreeHGlobal(valueManaged);
 					}
 				}
 				else

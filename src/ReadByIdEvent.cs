@@ -74,8 +74,7 @@ namespace NemesisCore
 		{
 			if (null != textWriter)
 			{
-				Dictionary<UInt32, Object> paramList = this.m_ParamList;
-				textWriter.WriteLine(paramList.Count);
+				textWriter.WriteLine(m_ParamList.Count);
 				foreach (var param in this.m_ParamList.Keys)
 				{
 					textWriter.WriteLine(param);

@@ -37,7 +37,6 @@ namespace NemesisCore
         /// </summary>
         protected override void RunImpl()
         {
-            bool flag = true;
             // The index must be within the list, so an empty list makes this throw.
             Task subTask = _tasks[(int)_currentIndex];
             var responseManager = ConnectionManager.Instance.GetResponseManager(SimId);
@@ -50,7 +49,7 @@ namespace NemesisCore
 
             // With auto run, this task is queued again after the sub-task, so the chain keeps
             // cycling without a new trigger.
-            if (_autoRun == flag)
+            if (_autoRun)
             {
                 ResponseManager.Enqueue(subTask);
                 ResponseManager.Enqueue(this);
@@ -61,15 +60,13 @@ namespace NemesisCore
             }
 
             // The index wraps round-robin: with 3 sub-tasks it goes 0, 1, 2 and back to 0.
-            int num = _tasks.Count - 1;
-            uint num2 = _currentIndex;
-            if (num == (int)num2)
+            if (_tasks.Count - 1 == (int)_currentIndex)
             {
                 _currentIndex = 0U;
             }
             else
             {
-                _currentIndex = num2 + 1U;
+                _currentIndex++;
             }
         }
 

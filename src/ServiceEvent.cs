@@ -103,7 +103,7 @@ namespace NemesisCore
       }
       else
       {
-        throw new NemesisException("File write exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "ServiceEvent.cpp", 144); ;
+        throw new NemesisException("File write exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "ServiceEvent.cpp", 144);
       }
     }
 
@@ -134,7 +134,7 @@ namespace NemesisCore
       }
       else
       {
-        throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "ServiceEvent.cpp", 167); ;
+        throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "ServiceEvent.cpp", 167);
       }
     }
 

@@ -32,11 +32,10 @@ namespace NemesisCore
         {
             // This runs against the response manager of this task's simulation.
             ResponseManager responseManager = ConnectionManager.Instance.GetResponseManager(SimId);
-            StartStopEnum_t startStopEnum_t = _action;
             // Only START and STOP act. Any other action value does nothing.
-            if (startStopEnum_t != StartStopEnum_t.START)
+            if (_action != StartStopEnum_t.START)
             {
-                if (startStopEnum_t == StartStopEnum_t.STOP)
+                if (_action == StartStopEnum_t.STOP)
                 {
                     responseManager.StopTask(_eventId);
                 }

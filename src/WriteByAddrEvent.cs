@@ -138,7 +138,7 @@ namespace NemesisCore
       }
       else
       {
-        throw new NemesisException("File write exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByAddrEvent.cpp", 103); ;
+        throw new NemesisException("File write exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByAddrEvent.cpp", 103);
       }
     }
 
@@ -175,7 +175,7 @@ namespace NemesisCore
       }
       else
       {
-        throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByAddrEvent.cpp", 132); ;
+        throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByAddrEvent.cpp", 132);
       }
     }
 

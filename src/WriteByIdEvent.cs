@@ -90,7 +90,7 @@ namespace NemesisCore
       }
       else
       {
-        throw new NemesisException("File write exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByIdEvent.cpp", 101); ;
+        throw new NemesisException("File write exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByIdEvent.cpp", 101);
       }
     }
 
@@ -121,7 +121,7 @@ namespace NemesisCore
       }
       else
       {
-        throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByIdEvent.cpp", 126); ;
+        throw new NemesisException("File read exception", NemesisExceptionCode_t.NEMESIS_ERR_BAD_PTR, NemesisErrorType_t.NEMESIS_ERR_PTR, "WriteByIdEvent.cpp", 126);
       }
     }
 
