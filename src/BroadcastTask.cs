@@ -104,8 +104,8 @@ namespace NemesisCore
 
 			if (status)
 			{
-				// Zero means no error, so the positive response is built over every parameter.
-				if ((Int32)m_ErrorCode == 0)
+				// With no error code the positive response is built over every parameter.
+				if (CommandErrorCode.CMD_NO_ERROR == m_ErrorCode)
 				{
 					response = (NativeRequest*)Module1.@new(44u);
 					constructed = false;
@@ -311,7 +311,7 @@ namespace NemesisCore
 					{
 						// Values are updated only while the task has no error code set. Every
 						// entry that matches the id is updated.
-						if (parameter.parameterID == Id && 0 == (Int32)m_ErrorCode)
+						if (parameter.parameterID == Id && CommandErrorCode.CMD_NO_ERROR == m_ErrorCode)
 						{
 							parameter.value = value;
 						}

@@ -134,8 +134,8 @@ namespace NemesisCore
 
 			// Request layout: type at 4, address at 20, length at 24, address size at 28, length size at 29
 			byte* data = (byte*)reqData;
-			// Requests of any type other than 1 never match.
-			if (1 == *(Int32*)(data + 4))
+			// Requests of any other type never match.
+			if ((Int32)CallbackData.RequestTypes.ReadByAddr == *(Int32*)(data + 4))
 			{
 				status = (*(UInt32*)(data + 20) == m_address)
 					&& (*(data + 28) == m_addressSize)

@@ -99,7 +99,7 @@ namespace NemesisCore
 				textWriter.WriteLine(m_address);
 				textWriter.WriteLine((Int32)m_ErrorCode);
 				string tempArray = string.Empty;
-				if ((Int32)m_ErrorCode == 0)
+				if (CommandErrorCode.CMD_NO_ERROR == m_ErrorCode)
 				{
 					Int32 dataLength = m_dataArray.Length;
 					textWriter.WriteLine(dataLength);

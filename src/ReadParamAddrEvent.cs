@@ -83,9 +83,9 @@ namespace NemesisCore
             bool result = false;
             if (null != reqData)
             {
-                // The request is read as raw memory. The int at byte offset 4 must equal 4 before
-                // the int at byte offset 20 is compared with the parameter ID.
-                if (*(int*)((byte*)reqData + 4) == 4)
+                // The request is read as raw memory. The int at byte offset 4 must be ReadAddrById
+                // before the int at byte offset 20 is compared with the parameter ID.
+                if (*(int*)((byte*)reqData + 4) == (int)CallbackData.RequestTypes.ReadAddrById)
                 {
                     // The ID is compared as a signed int, so IDs at or above 0x80000000 still
                     // match on their bit pattern.
