@@ -78,7 +78,7 @@ namespace NemesisCore
 				try
 				{
 					// A parameter the data manager doesn't know throws, and is answered as invalid.
-					dataManager.GetStringParameterValue((UInt32)parameterId);
+					dataManager.GetStringParameterValue(p.parameterID);
 					validEntries[2 * i + 1] = 1;
 				}
 				catch (NemesisException ne)

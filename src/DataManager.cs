@@ -12,13 +12,13 @@ namespace NemesisCore
     {
         public void AddParameter(UInt32 paramId, String name, DisplayDataType dataType, UInt32 address, String description)
         {
-            ParameterDescriptor pfp = new ParameterDescriptor();
-            pfp.Name = name;
-            pfp.DataType = dataType;
-            pfp.Address = address;
-            pfp.Description = description;
+            ParameterDescriptor descriptor = new ParameterDescriptor();
+            descriptor.Name = name;
+            descriptor.DataType = dataType;
+            descriptor.Address = address;
+            descriptor.Description = description;
             Monitor.Enter(paramMap);
-            paramMap[paramId] = pfp;
+            paramMap[paramId] = descriptor;
             Monitor.Exit(paramMap);
         }
 
@@ -29,10 +29,10 @@ namespace NemesisCore
         [return: MarshalAs(UnmanagedType.U1)]
         public Boolean SetParameterValue(UInt32 paramId, String value, String returnMessage)
         {
-            ParameterDescriptor pfp = GetParameterField(paramId);
+            ParameterDescriptor descriptor = GetParameterField(paramId);
             Byte[] bytes = null;
             CultureInfo culture = CultureInfo.InvariantCulture;
-            switch (pfp.DataType)
+            switch (descriptor.DataType)
             {
                 case DisplayDataType.Boolean:
                     bytes = Boolean.TryParse(value, out Boolean flag) ? new Byte[] { (Byte)(flag ? 1 : 0) } : null;
@@ -64,8 +64,8 @@ namespace NemesisCore
 
             if (null == bytes)
                 return false;
-            pfp.Value = bytes;
-            SetAddressValue(pfp.Address, bytes);
+            descriptor.Value = bytes;
+            SetAddressValue(descriptor.Address, bytes);
             return true;
         }
 
@@ -74,13 +74,13 @@ namespace NemesisCore
         /// </summary>
         public String GetStringParameterValue(UInt32 paramId)
         {
-            ParameterDescriptor pfp = GetParameterField(paramId);
-            if (null == pfp.Value)
+            ParameterDescriptor descriptor = GetParameterField(paramId);
+            if (null == descriptor.Value)
                 return String.Empty;
 
             CultureInfo culture = CultureInfo.InvariantCulture;
-            Byte[] bytes = (pfp.DataType == DisplayDataType.String || pfp.DataType == DisplayDataType.Block || pfp.DataType == DisplayDataType.Boolean) ? pfp.Value : _inByteOrder((Byte[])pfp.Value.Clone());
-            switch (pfp.DataType)
+            Byte[] bytes = (descriptor.DataType == DisplayDataType.String || descriptor.DataType == DisplayDataType.Block || descriptor.DataType == DisplayDataType.Boolean) ? descriptor.Value : _inByteOrder((Byte[])descriptor.Value.Clone());
+            switch (descriptor.DataType)
             {
                 case DisplayDataType.Boolean:
                     return (0 != bytes[0]).ToString(culture);
@@ -103,13 +103,13 @@ namespace NemesisCore
 
         ParameterDescriptor GetParameterField(UInt32 paramId)
         {
-            ParameterDescriptor pfp;
+            ParameterDescriptor descriptor;
             Monitor.Enter(paramMap);
-            Boolean found = paramMap.TryGetValue(paramId, out pfp);
+            Boolean found = paramMap.TryGetValue(paramId, out descriptor);
             Monitor.Exit(paramMap);
             if (!found)
                 throw new NemesisException("Unknown parameter id", NemesisExceptionCode_t.NEMESIS_ERR_INVALID_PARAM, NemesisErrorType_t.NEMESIS_ERR_INVALID_DATA, "DataManager.cpp", 70);
-            return pfp;
+            return descriptor;
         }
 
         /// <summary>

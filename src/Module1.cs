@@ -114,9 +114,9 @@ namespace NemesisCore
             String strName = null;
             try
             {
-                ParameterDescriptor pfp = GetParameterField(paramId);
-                if (null != pfp)
-                    strName = pfp.Name;
+                ParameterDescriptor descriptor = GetParameterField(paramId);
+                if (null != descriptor)
+                    strName = descriptor.Name;
             }
             catch(NemesisException)
             {
